@@ -382,6 +382,7 @@ namespace GameLauncher
         // phóng = TOÀN MÀN HÌNH, không phải WindowState.Maximized.
         public void ToggleMaximize()
         {
+            ToggleFullscreen();
         }
 
         public void AskClose()
