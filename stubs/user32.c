@@ -11,7 +11,6 @@ typedef intptr_t LRESULT;
 
 int ReleaseCapture(void) { return 1; }
 LRESULT SendMessage(HWND h, int msg, intptr_t w, intptr_t l) { return 0; }
-LRESULT SendMessageW(HWND h, int msg, intptr_t w, intptr_t l) { return 0; }
 int IsIconic(HWND h) { return 0; }
 int SetForegroundWindow(HWND h) { return 0; }
 int ShowWindow(HWND h, int cmd) { return 0; }

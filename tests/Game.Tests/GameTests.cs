@@ -31,17 +31,12 @@ public class GameTests
 
     private void SaveState(string user, string token, bool autoReconnect)
     {
-        LauncherStateFile(new Dictionary<string, object>
+        File.WriteAllText(Path.Combine(AppPaths.ServerDir(brand, server), "launcher.json"), Json.Write(new Dictionary<string, object>
         {
             { "accounts", new object[] { new Dictionary<string, object> { { "user", user }, { "slot", 4 }, { "token", Crypto.Protect(token) } } } },
             { "last", user }, { "autoReconnect", autoReconnect },
             { "config", new Dictionary<string, object> { { "flash", new Dictionary<string, object> { { "ver", "41" } } } } },
-        });
-    }
-
-    private void LauncherStateFile(Dictionary<string, object> o)
-    {
-        File.WriteAllText(Path.Combine(AppPaths.ServerDir(brand, server), "launcher.json"), Json.Write(o));
+        }));
     }
 
     [Fact]
@@ -131,18 +126,21 @@ public class GameTests
     public void Title_bar_maximize_toggles_fullscreen()
     {
         GameArgs a = GameArgs.Parse(new[] { "--account", "demo" });
-        using (GameForm f = new GameForm(brand, a, "http://127.0.0.9:1/TankLoader.swf"))
+        GameForm f = new GameForm(brand, a, "http://127.0.0.9:1/TankLoader.swf");
+        f.Show();
+        // Closing, not only disposing, stops the window's timer.
+        try
         {
-            f.Show();
             TitleBar bar = TestEnv.Get<TitleBar>(f, "bar");
-            Action<int> click = i => TestEnv.Call(bar, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, bar.Width - 46 * (4 - i) + 10, 10, 0));
-            click(1);
+            // Button 1 of the four at the right end.
+            Action click = () => TestEnv.Call(bar, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, bar.Width - 46 * 3 + 10, 10, 0));
+            click();
             Assert.True(f.IsFullscreen);
             Assert.False(bar.Visible);
-            click(1);
+            click();
             Assert.False(f.IsFullscreen);
             Assert.True(bar.Visible);
-            f.Close();
         }
+        finally { f.Close(); }
     }
 }

@@ -36,7 +36,7 @@ public class LauncherTests
     [Fact]
     public void Update_at_start_downloads_files_wipes_on_raised_epochs_and_opens_sign_in()
     {
-        if (File.Exists(AppPaths.FlashExe)) File.Delete(AppPaths.FlashExe);
+        File.Delete(AppPaths.FlashExe);
         string cache = AppPaths.CacheDir(brand, server);
         Directory.CreateDirectory(cache);
         LauncherState st = State();
