@@ -90,7 +90,7 @@ namespace GameLauncher
             Panel[] pages = new Panel[] { pStatus, pLogin, pHome };
             foreach (Panel p in pages)
             {
-                p.SetBounds(0, 40, W, 400);
+                p.SetBounds(0, 40, W, 420);
                 p.Visible = false;
                 Controls.Add(p);
                 p.MouseDown += DragOnEmpty;
