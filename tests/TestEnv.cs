@@ -75,5 +75,5 @@ internal static class TestEnv
         }, 30000);
     }
 
-    public static void Click(Control c) { typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty }); }
+    public static void Click(Control c) { Call(c, "OnClick", EventArgs.Empty); }
 }
