@@ -181,7 +181,7 @@ namespace GameLauncher
         {
             if (rel.Length == 0) return false;
             if (rel.IndexOf("..", StringComparison.Ordinal) >= 0) return false;
-            if (rel.StartsWith("/") || rel.IndexOf(':') >= 0) return false;
+            if (rel.StartsWith("/") || rel.StartsWith("\\") || rel.IndexOf(':') >= 0) return false;
             return true;
         }
 

@@ -424,7 +424,7 @@ namespace GameLauncher
         void GoLogin(string user, string message)
         {
             SetRegMode(false);
-            lgSaved.Controls.Clear();
+            while (lgSaved.Controls.Count > 0) lgSaved.Controls[0].Dispose();
             foreach (Account a in state.Accounts)
             {
                 // Only signed-out accounts appear as quick-pick chips. Each chip is the text width
@@ -433,7 +433,8 @@ namespace GameLauncher
                 Account acc = a;
                 FlatButton b = new FlatButton(a.User, BtnKind.Secondary);
                 b.FontSize = 9f;
-                b.Size = new Size(Math.Min(170, 30 + TextRenderer.MeasureText(a.User, Theme.Ui(9f, FontStyle.Bold)).Width), 30);
+                using (Font f = Theme.Ui(9f, FontStyle.Bold))
+                    b.Size = new Size(Math.Min(170, 30 + TextRenderer.MeasureText(a.User, f).Width), 30);
                 b.Margin = new Padding(0, 0, 6, 0);
                 b.Click += delegate { lgUser.Text = acc.User; lgPass.Text = ""; lgPass.Box.Focus(); };
                 lgSaved.Controls.Add(b);
@@ -551,7 +552,8 @@ namespace GameLauncher
 
         void RefreshHome()
         {
-            hmAccounts.Controls.Clear();
+            // Disposing a chip also removes it from the row.
+            while (hmAccounts.Controls.Count > 0) hmAccounts.Controls[0].Dispose();
             foreach (Account a in LoggedIn())
             {
                 Account acc = a;
@@ -559,7 +561,8 @@ namespace GameLauncher
                 bool isRun = IsRunning(a.User);
                 FlatButton b = new FlatButton((isRun ? "● " : "") + a.User, isSel ? BtnKind.Primary : BtnKind.Secondary);
                 b.FontSize = 9.5f;
-                b.Size = new Size(Math.Min(180, 34 + TextRenderer.MeasureText(b.Text, Theme.Ui(9.5f, FontStyle.Bold)).Width), 34);
+                using (Font f = Theme.Ui(9.5f, FontStyle.Bold))
+                    b.Size = new Size(Math.Min(180, 34 + TextRenderer.MeasureText(b.Text, f).Width), 34);
                 b.Margin = new Padding(0, 0, 8, 0);
                 // Picking a chip also stores it as Last, so the next start opens on it.
                 b.Click += delegate { selected = acc.User; state.Last = acc.User; state.Save(); RefreshHome(); };
@@ -587,6 +590,7 @@ namespace GameLauncher
                 {
                     try { if (!p.HasExited) return true; } catch (Exception) { }
                     running.Remove(user);
+                    p.Dispose();
                 }
                 return false;
             }

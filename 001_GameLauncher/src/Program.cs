@@ -67,7 +67,7 @@ namespace GameLauncher
                 string pipe = Ipc.PipeName(brand, server);
                 while (true)
                 {
-                    System.IO.Pipes.NamedPipeServerStream conn;
+                    System.IO.Pipes.NamedPipeServerStream conn = null;
                     try
                     {
                         // -1 allows unlimited instances, so listening resumes while earlier
@@ -77,7 +77,7 @@ namespace GameLauncher
                             System.IO.Pipes.PipeTransmissionMode.Byte);
                         conn.WaitForConnection();
                     }
-                    catch (Exception ex) { Log.W("pipe loi: " + ex.Message); System.Threading.Thread.Sleep(1000); continue; }
+                    catch (Exception ex) { if (conn != null) conn.Dispose(); Log.W("pipe loi: " + ex.Message); System.Threading.Thread.Sleep(1000); continue; }
                     System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                     {
                         try

@@ -131,7 +131,7 @@ namespace GameLauncher
                 w = (w << 8) | (uint)b;
             }
             // The blank lines at the end have no colon and are skipped by the header loop.
-            string[] lines = Encoding.ASCII.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            string[] lines = Encoding.UTF8.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
             string[] rl = lines[0].Split(' ');
             if (rl.Length < 2) return null;
             Request rq = new Request { Method = rl[0].ToUpperInvariant(), Target = rl[1] };
@@ -206,7 +206,8 @@ namespace GameLauncher
                 {
                     // A missing ".t" file falls back to application/octet-stream.
                     string ct = File.Exists(cfile + ".t") ? File.ReadAllText(cfile + ".t") : "application/octet-stream";
-                    Send(outp, 200, ct, File.ReadAllBytes(cfile));
+                    byte[] body = File.ReadAllBytes(cfile);
+                    Send(outp, 200, ct, IsText(path, ct) ? Rewrite(body) : body);
                     return;
                 }
                 catch { /* đệm bể ⇒ đi hỏi máy chủ */ }
@@ -247,13 +248,14 @@ namespace GameLauncher
                 return;
             }
 
-            // Rewriting happens before caching, so stored copies already hold the local address
-            // and cache hits need no rewrite.
+            // Copies are stored as the server sent them and rewritten on each cache hit, because
+            // the local address differs between slots and can differ between starts.
+            byte[] raw = data;
             if (IsText(path, ctype))
                 data = Rewrite(data);
 
             if (cfile != null && status == 200 && cache.IndexOf("immutable", StringComparison.OrdinalIgnoreCase) >= 0)
-                Store(cfile, ctype, data);
+                Store(cfile, ctype, raw);
 
             Send(outp, status, ctype, data);
         }

@@ -131,6 +131,7 @@ namespace GameLauncher
                 switch (i)
                 {
                     case 0: g.DrawLine(pen, cx - 5, cy + 3, cx + 5, cy + 3); break;
+                    case 1: g.DrawRectangle(pen, cx - 5, cy - 5, 10, 10); break;   // phóng to: khung vuông
                     case 2: // toàn màn hình: ngoặc góc
                         g.DrawLines(pen, new[] { new Point(cx - 5, cy - 2), new Point(cx - 5, cy - 5), new Point(cx - 2, cy - 5) });
                         g.DrawLines(pen, new[] { new Point(cx + 2, cy - 5), new Point(cx + 5, cy - 5), new Point(cx + 5, cy - 2) });

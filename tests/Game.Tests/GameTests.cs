@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Windows.Forms;
@@ -86,6 +87,11 @@ public class GameTests
         proxy.Start();
         string xml = Fetch(proxy.Origin + "/f7084949d9e7e2159da4e4a75cc14a37.xml?a=%41");
         Assert.Contains("base=\"" + proxy.Origin + "/\"", xml);
+        // A proxy on another port gets the cached copy with its own address.
+        LocalProxy other = new LocalProxy("127.0.0.9", server.Web + "/", cache, m => "", () => { });
+        other.Start();
+        Assert.Contains("base=\"" + other.Origin + "/\"", Fetch(other.Origin + "/f7084949d9e7e2159da4e4a75cc14a37.xml?a=%41"));
+        other.Stop();
         Assert.Contains("\"ok\":true", Fetch(proxy.Origin + "/api/launcher/login", "POST", "user=demo&pass=matkhau1"));
         Assert.Equal("404", Fetch(proxy.Origin + "/missing.swf"));
         Assert.Equal("BB1\nOK\nx\nt", Fetch(proxy.Origin + "/__bb/ticket?mode=reconnect"));
@@ -98,7 +104,7 @@ public class GameTests
         // With the server gone, the cached reply is still served and the rest fails with 502.
         LocalProxy offline = new LocalProxy("127.0.0.9", "http://127.0.0.1:1", cache, m => "", () => { });
         offline.Start();
-        Assert.Equal(xml, Fetch(offline.Origin + "/f7084949d9e7e2159da4e4a75cc14a37.xml?a=%41"));
+        Assert.Equal(xml.Replace(proxy.Origin, server.Web), Fetch(offline.Origin + "/f7084949d9e7e2159da4e4a75cc14a37.xml?a=%41"));
         Assert.Equal("502", Fetch(offline.Origin + "/TankLoader.swf"));
         offline.Stop();
     }
@@ -132,6 +138,15 @@ public class GameTests
         try
         {
             TitleBar bar = TestEnv.Get<TitleBar>(f, "bar");
+            // Button 1 draws its icon in the text colour.
+            bool drawn = false;
+            using (Bitmap bmp = new Bitmap(bar.Width, bar.Height))
+            {
+                bar.DrawToBitmap(bmp, new Rectangle(0, 0, bar.Width, bar.Height));
+                for (int x = bar.Width - 46 * 3; x < bar.Width - 46 * 2; x++)
+                    for (int y = 0; y < bar.Height - 1; y++) drawn |= bmp.GetPixel(x, y).ToArgb() == Theme.Text.ToArgb();
+            }
+            Assert.True(drawn);
             // Button 1 of the four at the right end.
             Action click = () => TestEnv.Call(bar, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, bar.Width - 46 * 3 + 10, 10, 0));
             click();

@@ -86,6 +86,8 @@ public class LauncherTests
             Assert.NotNull(u.Run(out err));
             Assert.Equal("one", File.ReadAllText(Path.Combine(AppPaths.InstallDir, dir, "a.txt")));
             Assert.Equal(serverJson, File.ReadAllText(Path.Combine(AppPaths.InstallDir, "server.json")));
+            // A path from the root of the drive would leave the install folder.
+            Assert.False((bool)TestEnv.Call(typeof(Updater), "SafeRel", "\\evil.txt"));
 
             // The file changes on the server after the manifest was read.
             File.WriteAllText(Path.Combine(root, "update", dir, "a.txt"), "two");
@@ -213,8 +215,10 @@ public class LauncherTests
             FlatButton play = TestEnv.Get<FlatButton>(f, "hmPlay");
             TestEnv.Click(play);
             Assert.Equal("ĐANG CHẠY", play.Text);
-            Process game = TestEnv.Get<Dictionary<string, Process>>(f, "running")["demo"];
-            Assert.Contains("--account \"demo\" --slot 1 --ver \"37\"", game.StartInfo.Arguments);
+            Process started = TestEnv.Get<Dictionary<string, Process>>(f, "running")["demo"];
+            Assert.Contains("--account \"demo\" --slot 1 --ver \"37\"", started.StartInfo.Arguments);
+            // The launcher disposes its own handle once the game has exited.
+            Process game = Process.GetProcessById(started.Id);
 
             // The game's own quit closes it; the launcher then offers Play again.
             TestEnv.QuitGame("127.0.0.2", game);
