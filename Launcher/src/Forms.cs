@@ -183,7 +183,7 @@ namespace GameLauncher
     {
         public FontStyle Style = FontStyle.Regular;
         public Color Color = Theme.Text;
-        public float Size2 = 10f;
+        public float FontSize = 10f;
         public ContentAlignment Align = ContentAlignment.MiddleLeft;
         public bool Link;
         public TextLabel(string text)
@@ -204,7 +204,7 @@ namespace GameLauncher
         {
             Graphics g = e.Graphics;
             Theme.Smooth(g);
-            using (Font f = Theme.Ui(Size2, Link ? Style | FontStyle.Underline : Style))
+            using (Font f = Theme.Ui(FontSize, Link ? Style | FontStyle.Underline : Style))
             using (SolidBrush b = new SolidBrush(Color))
             using (StringFormat sf = new StringFormat
             {

@@ -175,7 +175,7 @@ namespace GameLauncher
             stText = new TextLabel("");
             stText.SetBounds(20, 150, W - 40, 44);
             stText.Align = ContentAlignment.MiddleCenter;
-            stText.Color = Theme.Muted; stText.Size2 = 10.5f;
+            stText.Color = Theme.Muted; stText.FontSize = 10.5f;
             pStatus.Controls.Add(stText);
 
             stRetry = new FlatButton("Thử lại", BtnKind.Primary);
@@ -346,7 +346,7 @@ namespace GameLauncher
             int x = 30, y = 24;
             lgTitle = new TextLabel("ĐĂNG NHẬP");
             lgTitle.SetBounds(x, y, W - 60, 36);
-            lgTitle.Size2 = 17f; lgTitle.Style = FontStyle.Bold; lgTitle.Color = Theme.Text;
+            lgTitle.FontSize = 17f; lgTitle.Style = FontStyle.Bold; lgTitle.Color = Theme.Text;
             y += 44;
 
             lgSaved = new FlowLayoutPanel();
@@ -366,7 +366,7 @@ namespace GameLauncher
 
             lgErr = new TextLabel("");
             lgErr.SetBounds(x, y, W - 60, 40);
-            lgErr.Color = Theme.Err; lgErr.Size2 = 9.5f;
+            lgErr.Color = Theme.Err; lgErr.FontSize = 9.5f;
 
             lgGo = new FlatButton("ĐĂNG NHẬP", BtnKind.Primary);
             lgGo.SetBounds(x, y + 48, W - 60, 46);
@@ -512,7 +512,7 @@ namespace GameLauncher
 
             hmInfo = new TextLabel("");
             hmInfo.SetBounds(30, 200, W - 60, 22);
-            hmInfo.Color = Theme.Muted; hmInfo.Size2 = 9f;
+            hmInfo.Color = Theme.Muted; hmInfo.FontSize = 9f;
 
             pHome.Controls.AddRange(new Control[] { hmAccounts, hmPlay, hmInfo, hmAdd, hmLogout });
             pHome.Paint += delegate(object s, PaintEventArgs e)
@@ -720,7 +720,7 @@ namespace GameLauncher
 
                 TextLabel autoNote = new TextLabel("Tắt thì bị ngắt kết nối sẽ dừng ở màn Đăng nhập rút gọn.");
                 autoNote.SetBounds(50, 92, 390, 20);
-                autoNote.Color = Theme.Muted; autoNote.Size2 = 8.5f;
+                autoNote.Color = Theme.Muted; autoNote.FontSize = 8.5f;
 
                 FlatButton clear = new FlatButton("Xoá dữ liệu game", BtnKind.Secondary);
                 clear.SetBounds(24, 132, 200, 38);
@@ -729,11 +729,11 @@ namespace GameLauncher
 
                 TextLabel note = new TextLabel("Xoá dữ liệu: xoá tệp tạm và dữ liệu Flash của game (không đụng tài khoản). Sửa chữa: kiểm tra và tải lại tệp hỏng.");
                 note.SetBounds(24, 178, 412, 48);
-                note.Color = Theme.Muted; note.Size2 = 8.5f;
+                note.Color = Theme.Muted; note.FontSize = 8.5f;
 
                 TextLabel info = new TextLabel("Máy chủ " + server.HostPort + " · dữ liệu v" + state.Flash("ver", "?") + " · epoch " + state.CacheEpoch + "/" + state.SettingsEpoch);
                 info.SetBounds(24, 232, 412, 20);
-                info.Color = Theme.Muted; info.Size2 = 8.5f;
+                info.Color = Theme.Muted; info.FontSize = 8.5f;
 
                 FlatButton close = new FlatButton("Đóng", BtnKind.Primary);
                 close.SetBounds(316, 272, 120, 38);
