@@ -56,7 +56,7 @@ namespace GameLauncher
             ClientSize = new Size(1280, 780);
             BackColor = Theme.Bg;
             Text = brand.Name + " — " + args.Account;
-            Padding = new Padding(5, 0, 5, 5);         // viền mỏng để bắt kéo giãn cửa sổ
+            Padding = new Padding(Edge, 0, Edge, Edge); // viền mỏng để bắt kéo giãn cửa sổ
             Icon = Ui.AppIcon();
 
             host = new Panel { Dock = DockStyle.Fill, BackColor = Color.Black };
@@ -367,7 +367,7 @@ namespace GameLauncher
             {
                 fullscreen = false;
                 bar.Visible = true;
-                Padding = new Padding(5, 0, 5, 5);
+                Padding = new Padding(Edge, 0, Edge, Edge);
                 Bounds = restoreBounds;
                 // Bounds is restored before maximizing so the normal rectangle stays as the
                 // restore size.
