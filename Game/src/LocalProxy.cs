@@ -213,14 +213,13 @@ namespace GameLauncher
                 catch { /* đệm bể ⇒ đi hỏi máy chủ */ }
             }
 
-            string target = rq.Target;
             int status;
             string ctype;
             string cache = "";
             byte[] data;
             try
             {
-                HttpWebRequest u = Http.Req(remote + target, rq.Method == "HEAD" ? "HEAD" : rq.Method, 60000);
+                HttpWebRequest u = Http.Req(remote + rq.Target, rq.Method, 60000);
                 u.KeepAlive = true;
                 if (rq.Method == "POST" || rq.Method == "PUT")
                 {
@@ -243,7 +242,7 @@ namespace GameLauncher
             }
             catch (Exception e)
             {
-                Log.W("upstream loi " + target + ": " + e.Message);
+                Log.W("upstream loi " + rq.Target + ": " + e.Message);
                 Send(outp, 502, "text/plain", Encoding.UTF8.GetBytes("502"));
                 return;
             }

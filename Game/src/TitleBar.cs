@@ -73,8 +73,7 @@ namespace GameLauncher
 
         protected override void OnMouseClick(MouseEventArgs e)
         {
-            int h = HitBtn(e.Location);
-            switch (h)
+            switch (HitBtn(e.Location))
             {
                 // Case indexes follow the order of btn.
                 case 0: form.WindowState = FormWindowState.Minimized; break;
